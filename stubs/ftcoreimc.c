@@ -8,7 +8,7 @@
 #include <time.h>
 
 typedef struct {
-    int addr, moving, enabled;
+    int addr, enabled;
     uint16_t accel, decel, regs[256];
     int32_t div;
     float pitch, vel, sw_p1, sw_p2;
@@ -57,7 +57,7 @@ static int get(uint64_t handle, const char *axis, drive **d)
 static double pos(drive *d)
 {
     double way = d->target - d->from, run = d->vel * (now() - d->t0);
-    if (!d->moving || run >= fabs(way)) return d->moving = 0, d->target;
+    if (run >= fabs(way)) return d->from = d->target;
     return d->from + (way < 0 ? -run : run);
 }
 
@@ -67,7 +67,6 @@ static int start(drive *d, double target)
     d->from = pos(d);
     d->t0 = now();
     d->target = d->sw_p1 < d->sw_p2 ? fmin(fmax(target, d->sw_p1), d->sw_p2) : target;
-    d->moving = 1;
     return 0;
 }
 
@@ -122,7 +121,7 @@ PARAM(vel, float)
 PARAM(sw_p1, float)
 PARAM(sw_p2, float)
 
-int fti_single_stop(uint64_t handle, const char *axis) { AXIS; d->target = pos(d); d->moving = 0; return 0; }
+int fti_single_stop(uint64_t handle, const char *axis) { AXIS; d->from = d->target = pos(d); return 0; }
 int fti_single_zero(uint64_t handle, const char *axis) { AXIS; double p = pos(d); d->from -= p; d->target -= p; return 0; }
 int fti_single_home(uint64_t handle, const char *axis) { AXIS; return start(d, 0); }
 int fti_single_move(uint64_t handle, const char *axis, float value) { AXIS; return start(d, pos(d) + value); }
@@ -136,7 +135,7 @@ int fti_single_getstatus(uint64_t handle, const char *axis, uint32_t *value)
     AXIS;
     double p = pos(d);
     int limits = d->sw_p1 < d->sw_p2;
-    *value = d->moving | (limits && p <= d->sw_p1) << 1 | (limits && p >= d->sw_p2) << 2;
+    *value = (p != d->target) | (limits && p <= d->sw_p1) << 1 | (limits && p >= d->sw_p2) << 2;
     return 0;
 }
 
