@@ -88,10 +88,10 @@ public class FtcoreimcTests
     {
         var handle = Open();
         fti_set_sw_p1(handle, "1", -2);
-        fti_set_sw_p2(handle, "1", 4);
+        fti_set_sw_p2(handle, "1", 100);
         fti_get_sw_p1(handle, "1", out float p1);
         fti_get_sw_p2(handle, "1", out float p2);
-        Assert.Equal((-2f, 4f), (p1, p2));
+        Assert.Equal((-2f, 100f), (p1, p2));
         fti_single_jogright(handle, "1");
         fti_single_getstatus(handle, "1", out UInt32 status);
         fti_single_isrunning(status, out byte running);
