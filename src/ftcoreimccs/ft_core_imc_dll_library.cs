@@ -30,19 +30,20 @@ namespace ftcoreimccs
 
         static ftcoreimc()
         {
-            if (!System.IO.File.Exists(ftcoreimc_dll)) //not found in program dir
+            var programDir = System.AppContext.BaseDirectory;
+            if (!System.IO.File.Exists(System.IO.Path.Combine(programDir, ftcoreimc_dll))) //not found in program dir
             {
                 var fileName = System.IO.Path.Combine((System.Environment.Is64BitProcess ? "x64" : "x86"), ftcoreimc_dll);
-                if (!System.IO.File.Exists(fileName))
+                if (!System.IO.File.Exists(System.IO.Path.Combine(programDir, fileName)))
                 {
                     //try lib\x64 or lib\x86
                     fileName = System.IO.Path.Combine("lib", fileName);
-                    if (!System.IO.File.Exists(fileName))
+                    if (!System.IO.File.Exists(System.IO.Path.Combine(programDir, fileName)))
                     {
                         return;
                     }
                 }
-                LoadLibraryA(fileName);
+                LoadLibraryA(System.IO.Path.Combine(programDir, fileName));
             }
         }
 

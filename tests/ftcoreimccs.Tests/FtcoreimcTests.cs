@@ -6,6 +6,9 @@ using static ftcoreimccs.ftcoreimc;
 
 public class FtcoreimcTests
 {
+    // ftcoreimc.dll lies in x64/ of the program folder, run from another folder.
+    static FtcoreimcTests() => System.IO.Directory.SetCurrentDirectory(System.IO.Path.GetTempPath());
+
     static UInt64 Open()
     {
         Assert.Equal(FT_SUCESS, fti_open_com("COM1", 115200, FT_FALSE, out UInt64 handle));
