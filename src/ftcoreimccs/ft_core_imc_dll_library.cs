@@ -204,14 +204,14 @@ namespace ftcoreimccs
         {
 
             int ret;
-            var timeup = DateTime.UtcNow;
+            var start = DateTime.UtcNow;
             uint status;
             byte value;
 
             do
             {
                 System.Threading.Thread.Sleep(10);
-                if ((DateTime.UtcNow.Subtract(timeup)).TotalMilliseconds > timeout)
+                if ((DateTime.UtcNow.Subtract(start)).TotalMilliseconds > timeout)
                 {
                     return 32906;
                 }
